@@ -396,8 +396,7 @@ namespace InstallerPrerequisites
             }
             catch (Exception ex)
             {
-                // nameof(T) always logs the literal "T", not the actual type name.
-                WriteToErrorLog(string.Format("Problem deserializing data for {0} with exception: {1}", nameof(T), ex));
+                WriteToErrorLog(string.Format("Problem deserializing data for {0} with exception: {1}", typeof(T).Name, ex));
             }
             return null;
         }
@@ -466,9 +465,7 @@ namespace InstallerPrerequisites
             var sb = new StringBuilder();
             if (File.Exists(LogFile))
             {
-                // AppendLine after ReadAllText adds an extra line break, so each call leaves a
-                // blank line between entries.
-                sb.AppendLine(File.ReadAllText(LogFile));
+                sb.Append(File.ReadAllText(LogFile));
             }
             sb.AppendLine(DateTime.Now +" - " + text);
             File.WriteAllText(LogFile, sb.ToString());
