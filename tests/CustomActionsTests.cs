@@ -34,6 +34,7 @@ namespace InstallerPrerequisites.Tests
         private static readonly string LogFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             @"Garsavia\Garsavia for Active Directory\Logs\InstallerHelper.log");
+        private static readonly string StartScript = FindStartScript();
         private readonly List<string> dialogs = new List<string>();
         private string directory;
 
@@ -53,6 +54,16 @@ namespace InstallerPrerequisites.Tests
                 Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(directory, "slapd.pid")))).Kill();
                 Directory.Delete(directory, true);
             }
+        }
+
+        private static string FindStartScript()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs/ad/start")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            }
+            return Path.Combine(root, "stubs/ad/start");
         }
 
         private static int FreePort()
@@ -80,13 +91,8 @@ namespace InstallerPrerequisites.Tests
             string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(path);
             File.WriteAllText(Path.Combine(path, "entries.ldif"), ldif.ToString());
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "stubs/ad/start")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
             int port = FreePort();
-            using (Process start = Process.Start("bash", string.Format("\"{0}/stubs/ad/start\" \"{1}\" {2} \"{1}/entries.ldif\"", root, path, port)))
+            using (Process start = Process.Start("bash", string.Format("\"{0}\" \"{1}\" {2} \"{1}/entries.ldif\"", StartScript, path, port)))
             {
                 start.WaitForExit();
                 Assert.Equal(0, start.ExitCode);
