@@ -72,7 +72,8 @@ namespace InstallerPrerequisites
             
             WriteToErrorLog("Evaluating prerequisites to install Garsavia version " + installVersion.ToString(2));
             // An empty naming context fails the install. It throws only on a domain controller,
-            // where the outer catch logs it; other machines fail quietly.
+            // where the outer catch logs it; other machines log the error in GetNamingContext and
+            // fail with no session message.
             string namingContext = GetNamingContext();
             if (string.IsNullOrWhiteSpace(namingContext))
             {
@@ -163,12 +164,13 @@ namespace InstallerPrerequisites
                     namingContext = rootDse.Properties["defaultNamingContext"].Value.ToString();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 if (IsDomainController())
                 {
                     throw; // only do this check for domain controllers
                 }
+                WriteToErrorLog(string.Format("Error reading the default naming context: {0}", ex));
             }
             return namingContext;
         }
@@ -441,11 +443,14 @@ namespace InstallerPrerequisites
             var scope = new ManagementScope(@"\\.\root\cimv2");
             scope.Connect();
             var query = new ObjectQuery("SELECT ProductType FROM Win32_OperatingSystem");
-            var searcher = new ManagementObjectSearcher(scope, query);
-            foreach (ManagementObject managementObject in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher(scope, query))
+            using (ManagementObjectCollection managementObjects = searcher.Get())
             {
-                productType = int.Parse(managementObject["ProductType"].ToString());
-                break;
+                foreach (ManagementObject managementObject in managementObjects)
+                {
+                    productType = int.Parse(managementObject["ProductType"].ToString());
+                    break;
+                }
             }
             // 1 = Workstation
             // 2 = Domain Controller

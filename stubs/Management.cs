@@ -39,7 +39,17 @@ namespace System.Management
         public object this[string propertyName] => properties[propertyName];
     }
 
-    public class ManagementObjectSearcher
+    /// <summary>
+    /// The instances that a search found. Disposing it releases nothing here.
+    /// </summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly ObjectQuery query;
 
@@ -52,16 +62,25 @@ namespace System.Management
         /// The instances of the class that the query selects from; this stand-in knows only
         /// Win32_OperatingSystem, and finds none of any other class.
         /// </summary>
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
+            var managementObjects = new ManagementObjectCollection();
             if (query.QueryString.EndsWith(" FROM Win32_OperatingSystem", StringComparison.OrdinalIgnoreCase))
             {
                 string productType = Environment.GetEnvironmentVariable("WMI_PRODUCT_TYPE");
-                yield return new ManagementObject(new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+                managementObjects.Add(new ManagementObject(new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
                 {
                     { "ProductType", string.IsNullOrEmpty(productType) ? 1 : int.Parse(productType) }
-                });
+                }));
             }
+            return managementObjects;
+        }
+
+        /// <summary>
+        /// Releases nothing here; the searcher holds no connection.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }
