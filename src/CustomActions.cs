@@ -102,8 +102,7 @@ namespace InstallerPrerequisites
                     PartialGarsaviaAdServer delegateServer = GetDelegateServer(namingContext, delegateMachineId);
                     // The result is true when delegateServer is null, so a delegate entry that is
                     // missing or unreadable also blocks the install.
-                    bool isDelegateServerOnLowerVersion = IsDelegateServerOnLowerVersion(delegateServer, installVersion);
-                    if (isDelegateServerOnLowerVersion)
+                    if (IsDelegateServerOnLowerVersion(delegateServer, installVersion))
                     {
                         // Left empty when the server entry is missing, so the dialog text below
                         // still reads as a full sentence.
@@ -414,9 +413,7 @@ namespace InstallerPrerequisites
                 {
                     string json = serverEntry.Properties["url"]?.Value?.ToString() ?? string.Empty;
                     byte[] jsonBytes = Encoding.UTF8.GetBytes(json);
-                    var server = DeserializeObject<PartialGarsaviaAdServer>(jsonBytes);
-
-                    return server;
+                    return DeserializeObject<PartialGarsaviaAdServer>(jsonBytes);
                 }
             }
             return null;
